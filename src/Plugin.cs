@@ -62,7 +62,7 @@ namespace OutwardArmor2kRetex
             }
             // Hooks are installed only after the bundle loaded, so a failed load leaves the game
             // untouched.
-            new Harmony(Guid).PatchAll(typeof(Plugin));
+            new Harmony(Guid).CreateClassProcessor(typeof(Plugin)).Patch();
             // Bytes divided by 1048576 gives MB; 52428800 bytes prints as 50.0.
             log.LogInfo("[2K RETEX] " + Version + ": " + assetPath.Count + " textures in " + Path.GetFileName(bpath)
                         + " (" + (new FileInfo(bpath).Length / 1048576.0).ToString("0.0") + " MB); hook on ResourcesPrefabManager.GetItemVisualPrefab; report: " + Path.Combine(folder, "report.txt"));
