@@ -158,6 +158,12 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) { colors[name] = value; }
 
+        public Color GetColor(string name)
+        {
+            colors.TryGetValue(name, out Color c);
+            return c;
+        }
+
         public bool HasProperty(string name) { return textures.ContainsKey(name) || colors.ContainsKey(name); }
     }
 
