@@ -365,7 +365,7 @@ namespace OutwardArmor2kRetex
                             pos.Add(pos[v]);
                             nrm.Add(nrm[v]);
                             tan4.Add(tan4[v]);
-                            if (col.Count == v0) { col.Add(col[v]); }
+                            if (col.Count == nv) { col.Add(col[v]); }
                             for (int ch = 0; ch < 8; ch++)
                             {
                                 if (uvN[ch] != null) { uvN[ch].Add(uvN[ch][v]); }

@@ -36,6 +36,19 @@ public class CopalTests
     }
 
     [Fact]
+    public void Copied_points_keep_the_colours_of_their_sources()
+    {
+        using Host host = new Host();
+        Mesh coloured = Armours.CopalMesh();
+        coloured.SetColors(Enumerable.Range(0, 5).Select(i => new Color32 { r = (byte)i }).ToList());
+        GameObject armour = CopalArmour("coloured copal", coloured);
+        Host.Ask(armour);
+        List<Color32> colours = new List<Color32>();
+        Body(armour).sharedMesh.GetColors(colours);
+        Assert.Equal(new byte[] { 0, 1, 2, 3, 4, 1, 2 }, colours.Select(c => c.r));
+    }
+
+    [Fact]
     public void A_renderer_already_split_is_not_split_again()
     {
         using Host host = new Host();
