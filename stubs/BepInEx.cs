@@ -40,15 +40,15 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
         public void LogDebug(object data) { Log("Debug", data); }
         public void LogInfo(object data) { Log("Info", data); }
         public void LogWarning(object data) { Log("Warning", data); }
         public void LogError(object data) { Log("Error", data); }
 
-        private void Log(string level, object data) { Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data); }
+        private void Log(string level, object data) { Console.WriteLine("[" + level.PadRight(7) + ":" + sourceName + "] " + data); }
     }
 }

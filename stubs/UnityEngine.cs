@@ -75,14 +75,8 @@ namespace UnityEngine
     public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
-        private Transform parent;
 
-        public void SetParent(Transform p)
-        {
-            parent?.children.Remove(this);
-            parent = p;
-            p?.children.Add(this);
-        }
+        public void SetParent(Transform p) { p.children.Add(this); }
     }
 
     public class MonoBehaviour : Component
@@ -144,7 +138,7 @@ namespace UnityEngine
             colors = new Dictionary<string, Color>(source.colors);
         }
 
-        public Shader shader { get; set; }
+        public Shader shader { get; }
 
         public string[] GetTexturePropertyNames() { return textures.Keys.ToArray(); }
 
@@ -177,7 +171,7 @@ namespace UnityEngine
         public static AssetBundle LoadFromFile(string path)
         {
             FileStream s = File.OpenRead(path);
-            try { return new AssetBundle { zip = new ZipArchive(s), name = Path.GetFileName(path) }; }
+            try { return new AssetBundle { zip = new ZipArchive(s) }; }
             catch (InvalidDataException) { s.Dispose(); return null; }
         }
 
@@ -249,14 +243,7 @@ namespace UnityEngine
 
         public int GetVertexAttributeDimension(VertexAttribute a)
         {
-            switch (a)
-            {
-                case VertexAttribute.Position: return vertices.Count > 0 ? 3 : 0;
-                case VertexAttribute.Normal: return normals.Count > 0 ? 3 : 0;
-                case VertexAttribute.Tangent: return tangents.Count > 0 ? 4 : 0;
-                case VertexAttribute.Color: return colors.Count > 0 ? 4 : 0;
-                default: return uvDims[a - VertexAttribute.TexCoord0];
-            }
+            return a == VertexAttribute.Color ? (colors.Count > 0 ? 4 : 0) : uvDims[a - VertexAttribute.TexCoord0];
         }
 
         public void SetTriangles(IEnumerable<int> triangles, int submesh, bool calculateBounds) { indices[submesh] = triangles.ToArray(); }
@@ -343,7 +330,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7 }
+    public enum VertexAttribute { Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7 }
 
     public enum IndexFormat { UInt16, UInt32 }
 }

@@ -8,14 +8,19 @@ public class CopalTests
 {
     private static SkinnedMeshRenderer Body(GameObject armour) { return armour.transform.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0]; }
 
-    private static GameObject CopalArmour(string name, Mesh mesh) { return Armours.Wearing(name, mesh, Armours.Copal("mat_cha_armorCopal", "tex_cha_copalArmor")); }
+    /// Asks for a Copal armour prefab wearing this mesh, and gives it back.
+    private static GameObject AskForCopalArmour(string name, Mesh mesh)
+    {
+        GameObject armour = Armours.Wearing(name, mesh, Armours.Copal("mat_cha_armorCopal", "tex_cha_copalArmor"));
+        Host.Ask(armour);
+        return armour;
+    }
 
     [Fact]
     public void The_crystal_triangles_move_into_a_submesh_of_their_own()
     {
         using Host host = new Host();
-        GameObject armour = CopalArmour("copal", Armours.CopalMesh());
-        Host.Ask(armour);
+        GameObject armour = AskForCopalArmour("copal", Armours.CopalMesh());
         Mesh m = Body(armour).sharedMesh;
         Assert.Equal(2, m.subMeshCount);
         Assert.Equal(new[] { 0, 1, 2 }, m.GetIndices(0));
@@ -41,8 +46,7 @@ public class CopalTests
         using Host host = new Host();
         Mesh coloured = Armours.CopalMesh();
         coloured.SetColors(Enumerable.Range(0, 5).Select(i => new Color32 { r = (byte)i }).ToList());
-        GameObject armour = CopalArmour("coloured copal", coloured);
-        Host.Ask(armour);
+        GameObject armour = AskForCopalArmour("coloured copal", coloured);
         List<Color32> colours = new List<Color32>();
         Body(armour).sharedMesh.GetColors(colours);
         Assert.Equal(new byte[] { 0, 1, 2, 3, 4, 1, 2 }, colours.Select(c => c.r));
@@ -52,8 +56,7 @@ public class CopalTests
     public void A_renderer_already_split_is_not_split_again()
     {
         using Host host = new Host();
-        GameObject armour = CopalArmour("worn copal", Armours.CopalMesh());
-        Host.Ask(armour);
+        GameObject armour = AskForCopalArmour("worn copal", Armours.CopalMesh());
         Mesh split = Body(armour).sharedMesh;
         armour.AddComponent<Character>();
         Application.Quit();

@@ -17,6 +17,9 @@ sealed class Host : IDisposable
     public readonly string Folder = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "hosts", Guid.NewGuid().ToString("N"))).FullName;
     private readonly Type plugin;
 
+    /// The two methods the plugin hooks.
+    private static readonly MethodInfo[] hooked = { AccessTools.Method(typeof(ResourcesPrefabManager), "GetItemVisualPrefab"), AccessTools.Method(typeof(Character), "Awake") };
+
     /// bundle writes the bundle to the path it is given; by default the shipped bundle is copied there.
     public Host(Action<string> bundle = null)
     {
@@ -34,8 +37,7 @@ sealed class Host : IDisposable
     public string Report => File.ReadAllText(Path.Combine(Folder, "report.txt"));
 
     /// The postfixes on the two hooked methods.
-    public static int Hooks => new[] { AccessTools.Method(typeof(ResourcesPrefabManager), "GetItemVisualPrefab"), AccessTools.Method(typeof(Character), "Awake") }
-        .Sum(m => Harmony.GetPatchInfo(m)?.Postfixes.Count ?? 0);
+    public static int Hooks => hooked.Sum(m => Harmony.GetPatchInfo(m)?.Postfixes.Count ?? 0);
 
     /// Writes a bundle of empty entries with these paths.
     public static Action<string> Zip(params string[] entries)
@@ -48,16 +50,16 @@ sealed class Host : IDisposable
     }
 
     /// As the game: keeps the prefab under a path of its own and asks for it.
-    public static Transform Ask(GameObject prefab)
+    public static void Ask(GameObject prefab)
     {
         ResourcesPrefabManager.ItemVisualPrefabs[prefab.name] = prefab.transform;
-        return ResourcesPrefabManager.GetItemVisualPrefab(prefab.name);
+        ResourcesPrefabManager.GetItemVisualPrefab(prefab.name);
     }
 
     public void Dispose()
     {
         Harmony harmony = new Harmony("tests");
-        harmony.Unpatch(AccessTools.Method(typeof(ResourcesPrefabManager), "GetItemVisualPrefab"), AccessTools.Method(plugin, "AfterGetItemVisualPrefab"));
-        harmony.Unpatch(AccessTools.Method(typeof(Character), "Awake"), AccessTools.Method(plugin, "AfterCharacterAwake"));
+        harmony.Unpatch(hooked[0], AccessTools.Method(plugin, "AfterGetItemVisualPrefab"));
+        harmony.Unpatch(hooked[1], AccessTools.Method(plugin, "AfterCharacterAwake"));
     }
 }
