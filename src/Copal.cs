@@ -162,7 +162,7 @@ namespace OutwardArmor2kRetex
             // One copy per game material, shared by every renderer that uses it.
             if (!crystalMat.TryGetValue(vanilla.GetInstanceID(), out Material crystalMatOf))
             {
-                /// A copy keeps every property of the game's material, _Color included.
+                // A copy keeps every property of the game's material, _Color included.
                 Material m2 = new Material(vanilla);
                 m2.name = vanilla.name + "_crystal";
                 crystalMatOf = m2;
@@ -231,7 +231,7 @@ namespace OutwardArmor2kRetex
             }
             if (info.moved.Keys.Any(k => k != 0))
             {
-                /// Only submesh 0's crystal triangles are moved.
+                // Only submesh 0's crystal triangles are moved.
                 report.Add(src.name + ": split triangles of undrawn submeshes " + string.Join(",", info.moved.Keys.Where(k => k != 0)) + " ignored (vanilla never draws them)");
             }
             if (!info.moved.TryGetValue(0, out int[][] mov) || mov.Length == 0)
@@ -257,7 +257,7 @@ namespace OutwardArmor2kRetex
             // that v indexes.
             for (int i = 1; i < bpv.Count; i++) { offs[i] = offs[i - 1] + bpv[i - 1]; }
 
-            /// Every UV set, so copied points keep all their channels.
+            // Every UV set, so copied points keep all their channels.
             List<Vector4>[] uvN = new List<Vector4>[8];
             int[] uvDim = new int[8];
             for (int ch = 0; ch < 8; ch++)
@@ -465,7 +465,7 @@ namespace OutwardArmor2kRetex
             // Bitangent rebuilt from normal, tangent and handedness.
             Vector3 p = Vector3.Cross(n, o) * h;
             float det = A[0] * A[4] - A[1] * A[3];
-            /// inv([[a,b],[c,d]]) = ([d,-b],[-c,a]) / det
+            // inv([[a,b],[c,d]]) = ([d,-b],[-c,a]) / det
             float ia = A[4] / det, ib = -A[1] / det, jb = -A[3] / det, ja = A[0] / det;
             // New surface directions of increasing u and v once the island transform is applied.
             Vector3 eu = o * ia + p * jb, ev = o * ib + p * ja;
