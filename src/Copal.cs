@@ -163,9 +163,8 @@ namespace OutwardArmor2kRetex
             if (!crystalMat.TryGetValue(vanilla.GetInstanceID(), out Material crystalMatOf))
             {
                 // A copy keeps every property of the game's material, _Color included.
-                Material m2 = new Material(vanilla);
-                m2.name = vanilla.name + "_crystal";
-                crystalMatOf = m2;
+                crystalMatOf = new Material(vanilla);
+                crystalMatOf.name = vanilla.name + "_crystal";
                 List<string> texApplied = new List<string>();
                 foreach (string p in crystalMatOf.GetTexturePropertyNames())
                 {
@@ -453,7 +452,7 @@ namespace OutwardArmor2kRetex
             // Packs island, tile u and tile v into one key. The +32768 offsets keep tile numbers
             // from -32768 to 32767 non-negative and inside their 20-bit fields, so the XORs never
             // overlap. Example: island 2, fu 0, fv -1 gives (2<<40) ^ (32768<<20) ^ 32767.
-            return ((long)isl << 40) ^ (((long)(fu + 32768)) << 20) ^ (long)(fv + 32768);
+            return ((long)isl << 40) ^ (((long)(fu + 32768)) << 20) ^ (fv + 32768);
         }
 
         /// Tangent carried through the inverse of the island's UV transform, made

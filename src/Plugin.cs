@@ -135,11 +135,10 @@ namespace OutwardArmor2kRetex
                     where.Add(m.name + "." + slot);
                 }
             }
-            string mat = m.name;
             if (swaps.Count == 0) return false;
-            patchedMaterials.Add(mat + " (" + m.shader.name + "): " + string.Join(", ", swaps)
+            patchedMaterials.Add(m.name + " (" + m.shader.name + "): " + string.Join(", ", swaps)
                                  + (patchingCharacter != null ? "  [character " + patchingCharacter + "]" : ""));
-            log.LogDebug("[2K RETEX] " + mat + ": " + string.Join(", ", swaps));
+            log.LogDebug("[2K RETEX] " + m.name + ": " + string.Join(", ", swaps));
             return true;
         }
 
