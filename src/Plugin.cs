@@ -39,7 +39,7 @@ namespace OutwardArmor2kRetex
             if (!File.Exists(bpath))
             {
                 problems.Add("bundle not found: " + bpath);
-                log.LogError("[2K RETEX] outward_armor_2k_retex.bundle not found beside the DLL (" + folder + "); nothing changed.");
+                log.LogError("[2K RETEX] " + BundleFile + " not found beside the DLL (" + folder + "); nothing changed.");
                 // The report is still written on failure, so the missing bundle shows up in
                 // report.txt.
                 WriteReport();
@@ -172,7 +172,7 @@ namespace OutwardArmor2kRetex
             try
             {
                 var sb = new StringBuilder();
-                sb.AppendLine("Outward Vanilla Armors 2K RETEX " + Version + " - report " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                sb.AppendLine(Name + " " + Version + " - report " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                 sb.AppendLine("Textures in bundle: " + assetPath.Count + " | loaded: " + loaded.Count + " | applied: " + appliedTo.Count
                               + " | item visual prefabs checked: " + prefabsChecked + " | characters checked: " + charactersChecked
                               + " | materials patched: " + patchedMaterials.Count);
