@@ -332,14 +332,14 @@ namespace OutwardArmor2kRetex
             }
 
             Dictionary<(int, long), int> newIdx = new Dictionary<(int, long), int>();
-            List<int> krys = new List<int>();
-            List<int> base_ = new List<int>();
-            int dup = 0, ren = 0;
+            List<int> crystalTris = new List<int>();
+            List<int> keptTris = new List<int>();
+            int copied = 0, remapped = 0;
             for (int t = 0; t < tri.Length / 3; t++)
             {
                 if (!tris.TryGetValue(t, out (int isl, int fu, int fv) tr))
                 {
-                    base_.Add(tri[3 * t]); base_.Add(tri[3 * t + 1]); base_.Add(tri[3 * t + 2]);
+                    keptTris.Add(tri[3 * t]); keptTris.Add(tri[3 * t + 1]); keptTris.Add(tri[3 * t + 2]);
                     continue;
                 }
                 long key = Key(tr.isl, tr.fu, tr.fv);
@@ -356,11 +356,11 @@ namespace OutwardArmor2kRetex
                         bool reusable = !elsewhere[v] && useIslands[v].Count == 1;
                         if (reusable)
                         {
-                            nv = v; ren++;
+                            nv = v; remapped++;
                         }
                         else
                         {
-                            nv = pos.Count; dup++;
+                            nv = pos.Count; copied++;
                             pos.Add(pos[v]);
                             nrm.Add(nrm[v]);
                             tan4.Add(tan4[v]);
@@ -375,7 +375,7 @@ namespace OutwardArmor2kRetex
                                 for (int j = 0; j < bpv[v]; j++) { bw.Add(bw[offs[v] + j]); }
                             }
                         }
-                        float[] IS = islands[tr.isl];
+                        float[] island = islands[tr.isl];
                         // Read from the original point. An in-place point is written only once,
                         // because every later use goes through newIdx.
                         Vector4 uv = uvN[0][v];
@@ -384,14 +384,14 @@ namespace OutwardArmor2kRetex
                         // New UV = 2x2 part of the island transform times (du, dv) plus its
                         // offset; z and w are kept. Example: transform 1 0 0.5 0 1 0.25 with du
                         // 0.2, dv 0.4 gives (0.7, 0.65).
-                        uvN[0][nv] = new Vector4(IS[0] * du + IS[1] * dv + IS[2], IS[3] * du + IS[4] * dv + IS[5], uv.z, uv.w);
+                        uvN[0][nv] = new Vector4(island[0] * du + island[1] * dv + island[2], island[3] * du + island[4] * dv + island[5], uv.z, uv.w);
                         // The tangent must follow the UV transform or normal maps on the crystal
                         // would light in the wrong direction. The original tangent is read from
                         // point v, before any write to nv.
-                        tan4[nv] = Turn(nrm[nv], tan4[v], IS);
+                        tan4[nv] = Turn(nrm[nv], tan4[v], island);
                         newIdx[(v, key)] = nv;
                     }
-                    krys.Add(nv);
+                    crystalTris.Add(nv);
                 }
             }
 
@@ -399,18 +399,18 @@ namespace OutwardArmor2kRetex
             // would not match the vertex count.
             if (skinned && (bpvn.Length != v0 || bpv.Count != pos.Count))
             {
-                problem(string.Format("{0}: bone weights for {1} points, mesh has {2} (+{3} copies, weights now {4}): left vanilla", src.name, bpvn.Length, v0, dup, bpv.Count));
+                problem(string.Format("{0}: bone weights for {1} points, mesh has {2} (+{3} copies, weights now {4}): left vanilla", src.name, bpvn.Length, v0, copied, bpv.Count));
                 return null;
             }
 
-            Mesh mm = new Mesh();
-            mm.name = src.name + "_crystal";
+            Mesh crystal = new Mesh();
+            crystal.name = src.name + "_crystal";
             // Copies can push the count past 65535, which 16-bit indices cannot address.
-            mm.indexFormat = pos.Count > 65535 ? IndexFormat.UInt32 : src.indexFormat;
-            mm.SetVertices(pos);
-            mm.SetNormals(nrm);
-            mm.SetTangents(tan4);
-            if (col.Count == pos.Count) { mm.SetColors(col); }
+            crystal.indexFormat = pos.Count > 65535 ? IndexFormat.UInt32 : src.indexFormat;
+            crystal.SetVertices(pos);
+            crystal.SetNormals(nrm);
+            crystal.SetTangents(tan4);
+            if (col.Count == pos.Count) { crystal.SetColors(col); }
             for (int ch = 0; ch < 8; ch++)
             {
                 if (uvN[ch] == null)
@@ -419,31 +419,31 @@ namespace OutwardArmor2kRetex
                 }
                 // Writing back at the source dimension keeps 2D and 3D channels from being widened
                 // to 4D.
-                if (uvDim[ch] == 2) { mm.SetUVs(ch, uvN[ch].Select(x => (Vector2)x).ToList()); }
-                else if (uvDim[ch] == 3) { mm.SetUVs(ch, uvN[ch].Select(x => (Vector3)x).ToList()); }
-                else { mm.SetUVs(ch, uvN[ch]); }
+                if (uvDim[ch] == 2) { crystal.SetUVs(ch, uvN[ch].Select(x => (Vector2)x).ToList()); }
+                else if (uvDim[ch] == 3) { crystal.SetUVs(ch, uvN[ch].Select(x => (Vector3)x).ToList()); }
+                else { crystal.SetUVs(ch, uvN[ch]); }
             }
             if (skinned)
             {
                 NativeArray<byte> nb = new NativeArray<byte>(bpv.ToArray(), Allocator.Temp);
                 NativeArray<BoneWeight1> nw = new NativeArray<BoneWeight1>(bw.ToArray(), Allocator.Temp);
-                mm.SetBoneWeights(nb, nw);
+                crystal.SetBoneWeights(nb, nw);
                 nb.Dispose(); nw.Dispose();
             }
-            mm.bindposes = src.bindposes;
+            crystal.bindposes = src.bindposes;
             // Layout: 0 = kept triangles, 1 = crystal triangles, source submesh i moves to i + 1.
-            mm.subMeshCount = src.subMeshCount + 1;
-            mm.SetTriangles(base_, 0, false);
-            mm.SetTriangles(krys, 1, false);
+            crystal.subMeshCount = src.subMeshCount + 1;
+            crystal.SetTriangles(keptTris, 0, false);
+            crystal.SetTriangles(crystalTris, 1, false);
             for (int i = 1; i < src.subMeshCount; i++)
             {
-                mm.SetTriangles(src.GetIndices(i), i + 1, false);
+                crystal.SetTriangles(src.GetIndices(i), i + 1, false);
             }
             // Copies sit at the same positions as their sources, so the source bounds still hold.
-            mm.bounds = src.bounds;
-            mm.UploadMeshData(false);
-            report.Add("mesh " + src.name + ": " + (krys.Count / 3) + " crystal triangles of " + (tri.Length / 3) + " (submesh 0), " + ren + " points re-mapped in place, " + dup + " points copied (" + v0 + " -> " + pos.Count + "); submeshes " + src.subMeshCount + " -> " + mm.subMeshCount);
-            return mm;
+            crystal.bounds = src.bounds;
+            crystal.UploadMeshData(false);
+            report.Add("mesh " + src.name + ": " + (crystalTris.Count / 3) + " crystal triangles of " + (tri.Length / 3) + " (submesh 0), " + remapped + " points re-mapped in place, " + copied + " points copied (" + v0 + " -> " + pos.Count + "); submeshes " + src.subMeshCount + " -> " + crystal.subMeshCount);
+            return crystal;
         }
 
         /// Owner island and the UV cell of the triangle's centroid.
